@@ -36,7 +36,7 @@ namespace ConsoleApplication1
                 else
                     Console.WriteLine("Zadejte parametr jmeno portu, napr \"AtmosfericSondeSender.exe COM1\"");
             }
-            catch (System.IO.IOException)
+            catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
             {
                 if (args.Length != 0)
                     Console.WriteLine("Nepodarilo se pripravit port:{0}", args[0]);

@@ -110,10 +110,10 @@ namespace ConsoleApplication1
                 if (comport != null) comport.Open();
                 else Console.WriteLine("Zadejte parametr jmeno portu, napr \"RSP.exe COM1\"");
             }
-            catch (System.IO.IOException)
+            catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
             { if (args.Length != 0) Console.WriteLine("Nepodarilo se pripravit port:{0}", args[0]); }
 
-            // After an IOException the port stays closed, so this block is skipped and the program
+            // After a failed Open the port stays closed, so this block is skipped and the program
             // just ends.
             if (comport != null && comport.IsOpen)
             {
