@@ -62,10 +62,13 @@ namespace ConsoleApplication1
                     if (odesli == "quit")
                     {
                         konec = true;
-                        // Aborting ends the sender immediately, even in the middle of its
-                        // two-second pause, so the port is not written to after it is closed.
+                        // The sender returns at its next check of EventStopThread, after its
+                        // two-second pause; joining it first keeps it from writing to a closed port.
                         if ((PracovniVlakno != null) && (PracovniVlakno.IsAlive))
-                            PracovniVlakno.Abort();
+                        {
+                            EventStopThread.Set();
+                            PracovniVlakno.Join();
+                        }
                     }
                     else
                     {
@@ -91,8 +94,8 @@ namespace ConsoleApplication1
             double RH = 26.0;
 
 
-            // The loop checks the flag only once per cycle, so after "quit" the thread may still
-            // send one more line unless Abort ends it first.
+            // After "quit" the thread ends at the EventStopThread check that follows its pause,
+            // so no line is sent after it.
             while (!konec)
             {
                     // Each value is written with two decimals and a dot as separator whatever the

@@ -693,10 +693,13 @@ namespace ConsoleApplication1
         {
             if (keypressed.Key == ConsoleKey.Escape)
             {
-                // Abort is used because Vlakno loops until EventStopThread is set, and Escape does
-                // not set it.
+                // Vlakno loops until EventStopThread is set, so Escape sets it and waits for the
+                // thread to end before the port is closed.
                 if (PracovniVlakno != null && PracovniVlakno.IsAlive)
-                    PracovniVlakno.Abort();
+                {
+                    EventStopThread.Set();
+                    PracovniVlakno.Join();
+                }
                 konec = true;
             }
             if (keypressed.Key == ConsoleKey.F1)
