@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Diagnostics;
 using System.Linq;
@@ -182,15 +183,15 @@ public class ProgramTests
         using var rig = Rsp();
         rig.Send(P.VycteniHodnotPeriodicky(1, 2));
         rig.Read(6);
-        rig.Type("\u001bOP");
-        var up = Streamed(rig, "Plny plyn", 6);
-        Assert.All(up.Zip(up.Skip(1)), p => Assert.Equal(p.First + 100, p.Second));
-        rig.Type("\u001bOQ");
-        var decay = Streamed(rig, "Plyn nula + spojka", 6);
-        Assert.All(decay.Zip(decay.Skip(1)), p => Assert.Equal(p.First - p.First / 50, p.Second));
-        rig.Type("\u001bOR");
-        var down = Streamed(rig, "Ikrementace resetovana", 6);
-        Assert.All(down.Zip(down.Skip(1)), p => Assert.Equal(p.First - 1, p.Second));
+        foreach (var (key, marker, next) in new (string, string, Func<int, int>)[] {
+            ("\u001bOP", "Plny plyn", v => v + 100),                // F1 ramps toward 15000
+            ("\u001bOQ", "Plyn nula + spojka", v => v - v / 50),    // F2 decays
+            ("\u001bOR", "Ikrementace resetovana", v => v - 1) })   // F3 falls by 1
+        {
+            rig.Type(key);
+            var values = Streamed(rig, marker, 6);
+            Assert.All(values.Zip(values.Skip(1)), p => Assert.Equal(next(p.First), p.Second));
+        }
         rig.Type("\u001b");
         Assert.Equal(0, rig.Exit());
     }
