@@ -9,7 +9,7 @@ using Xunit;
 
 /// <summary>
 /// One program of the toolkit, built beside the tests, started in its own temp folder against a
-/// socat pair whose link named as the program's port it opens, while the tests play the device or
+/// socat pair: the program opens the link named as its port, and the tests play the device or
 /// controller on the other end, B.
 /// </summary>
 sealed class Rig : IDisposable
