@@ -42,10 +42,10 @@ public class CommunicationProtocolTests
     [Fact]
     public void ParameterValuesAreFixedPointAndZeroWhenInvalid()
     {
-        Assert.Equal(2.25, p.HodnotaParametru(Bytes(0x01, 0x00, 0x03, 0x6e, 0xe8, 0x84)));
-        Assert.Equal(-0.00001, p.HodnotaParametru(Bytes(0x01, 0xff, 0xff, 0xff, 0xff, 0x01)), 10);
-        Assert.Equal(0, p.HodnotaParametru(Bytes(0x01, 0x00, 0x03, 0x6e, 0xe8, 0x85)));
-        Assert.Equal(0, p.HodnotaParametru(Bytes(0x01, 0x00, 0x03, 0x6e, 0xe8)));
+        Assert.Equal(2.25, p.HodnotaParametru(Ints(0x01, 0x00, 0x03, 0x6e, 0xe8, 0x84)));
+        Assert.Equal(-0.00001, p.HodnotaParametru(Ints(0x01, 0xff, 0xff, 0xff, 0xff, 0x01)), 10);
+        Assert.Equal(0, p.HodnotaParametru(Ints(0x01, 0x00, 0x03, 0x6e, 0xe8, 0x85)));
+        Assert.Equal(0, p.HodnotaParametru(Ints(0x01, 0x00, 0x03, 0x6e, 0xe8)));
         Assert.Equal(2.25, p.HodnotaParametruTerminal(new ArrayList(p.NastaveniParametru(7, 2.25))));
         Assert.Equal(0, p.HodnotaParametruTerminal(Bytes(0x65, 0x07, 0x00, 0x03, 0x6e, 0xe8, 0xe6)));
     }

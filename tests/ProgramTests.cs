@@ -101,6 +101,8 @@ public class ProgramTests
     public void TerminalAcknowledgesControlFrames()
     {
         using var rig = Rsp();
+        rig.Send(new byte[] { 0x05 }); // a one-byte frame is only logged
+        Thread.Sleep(100);
         foreach (var frame in new[] { P.ZapniRegulaci(), P.VypniRegulaci(), P.ModRegulace(2), P.ModRegulace(0, 1, 2) })
         {
             Assert.Equal(1, P.Status(rig.Ask(frame, 2)));
@@ -113,6 +115,8 @@ public class ProgramTests
     public void TerminalTakesSetPointAndAcknowledgesItUnlessStreaming()
     {
         using var rig = Rsp();
+        rig.Send(new byte[] { 0x42 }); // a set-point frame cut short is only logged
+        Thread.Sleep(100);
         Assert.Equal(1, P.Status(rig.Ask(P.ZadanaHodnota(-200), 2)));
         rig.WaitFor("Hodnota zmenena na -200");
         Assert.Equal(1, P.Status(rig.Ask(P.ZadanaHodnota(1000), 2)));
@@ -129,10 +133,12 @@ public class ProgramTests
     public void TerminalStoresAndReadsParameters()
     {
         using var rig = Rsp();
+        rig.Send(new byte[] { 0x65, 0x07 }); // so is a set-parameter frame cut short
+        Thread.Sleep(100);
         Assert.Equal(1, P.Status(rig.Ask(P.NastaveniParametru(7, 2.25), 2)));
         var reply = rig.Ask(P.CteniParametru(7), 6);
         Assert.Equal(new[] { 0x01, 0x00, 0x03, 0x6e, 0xe8, 0x84 }, reply.Cast<int>());
-        Assert.Equal(2.25, P.HodnotaParametru(new ArrayList(reply.Cast<int>().Select(b => (byte)b).ToArray())));
+        Assert.Equal(2.25, P.HodnotaParametru(reply));
         Assert.Equal(new[] { 0x01, 0, 0, 0, 0, 0x01 }, rig.Ask(P.CteniParametru(9), 6).Cast<int>());
     }
 
@@ -203,5 +209,12 @@ public class ProgramTests
         Assert.Equal(1, P.Status(rig.Ask(P.VypniModDO(), 2)));
         Assert.Equal(0, rig.Exit());
         Assert.Contains("Vypnuti DO >> 1452147", rig.Output);
+        using var streaming = Rsp(); // the stream stops before the acknowledgement and the end
+        streaming.Send(P.VycteniHodnotPeriodicky(1, 2));
+        streaming.Read(6);
+        streaming.Send(P.VypniModDO());
+        Assert.Equal(0, streaming.Exit());
+        var rest = streaming.Read(streaming.B.BytesToRead);
+        Assert.Equal(1, P.Status(rest.GetRange(rest.Count - 2, 2)));
     }
 }

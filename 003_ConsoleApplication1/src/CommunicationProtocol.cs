@@ -275,7 +275,7 @@ namespace ConsoleApplication1
             if (BytesInput.Count == 6)
             {
                 byte[] bytes = new byte[6];
-                for (int i = 0; i <= 5; i++) bytes[i] = (byte)BytesInput[i];
+                for (int i = 0; i <= 5; i++) bytes[i] = (byte)(int)BytesInput[i];
                 byte temp = KontrolniByte(bytes[0], bytes[1]);
 
                 for (int i = 2; i <= 4; i++) temp = KontrolniByte(temp, bytes[i]);

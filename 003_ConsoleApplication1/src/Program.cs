@@ -198,6 +198,13 @@ namespace ConsoleApplication1
                         Console.WriteLine("Mod regulace 1 >> {0}", prijato);
                         break;
                     case "1452147":
+                        // The stream is stopped first, so Main does not close the port under it
+                        // and its final DiscardOutBuffer cannot drop the acknowledgement.
+                        if (PracovniVlakno != null && PracovniVlakno.IsAlive)
+                        {
+                            EventStopThread.Set();
+                            PracovniVlakno.Join();
+                        }
                         bajty = new byte[2] { 1, 1 };
                         comport.Write(bajty, 0, 2);
                         konec = true;
@@ -352,7 +359,7 @@ namespace ConsoleApplication1
                         // Exact commands are matched first. Only text that matches none of them
                         // falls through to these prefix tests, which run in order, so the first
                         // matching prefix wins.
-                        if (prijato.Substring(0, 2) == "66")
+                        if (prijato.StartsWith("66") && arr.Count >= 3)
                         {
                             bajty = new byte[2] { 1, 1 };
                             // While Vlakno streams, the acknowledgement is held back so it does
@@ -366,7 +373,7 @@ namespace ConsoleApplication1
                             zadana = hodnota;
                             Console.WriteLine("Hodnota zmenena na {1} >> {0}", prijato, hodnota);
                         }
-                        else if (prijato.Substring(0, 2) == "81")
+                        else if (prijato.StartsWith("81") && arr.Count >= 2)
                         {
                             // The second byte selects the parameter. Ids with no case, such as 9,
                             // 16 to 19, 32 to 39 and anything above 46, read back as 0.0.
@@ -449,7 +456,7 @@ namespace ConsoleApplication1
                             comport.Write(bajty, 0, 6);
                             Console.WriteLine("Hodnota parametru {1} nastavena na {2} >> {0}", prijato, paramid, hodnotaparametru);
                         }
-                        else if (prijato.Substring(0, 3) == "101")
+                        else if (prijato.StartsWith("101") && arr.Count >= 7)
                         {
                             // The first seven received bytes are handed over, so a set-parameter
                             // frame must carry at least seven.
@@ -538,7 +545,7 @@ namespace ConsoleApplication1
                             Console.WriteLine("Poslana hodnota parametru {1} - >> {0}", prijato, arr[1].ToString());
 
                         }
-                        else if (prijato.Substring(0, 3) == "129")
+                        else if (prijato.StartsWith("129"))
                         {
                             // Streaming commands 129 to 133 select 1 to 5 values per frame. Both
                             // events are reset before the thread starts, so a stop left set from
@@ -550,7 +557,7 @@ namespace ConsoleApplication1
                             PracovniVlakno.Start();
                             Console.WriteLine("Bude periodicky posilano {0} hodnot >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "130")
+                        else if (prijato.StartsWith("130"))
                         {
                             kolikVysilat = 2;
                             EventThreadStopped.Reset();
@@ -559,7 +566,7 @@ namespace ConsoleApplication1
                             PracovniVlakno.Start();
                             Console.WriteLine("Bude periodicky posilano {0} hodnot >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "131")
+                        else if (prijato.StartsWith("131"))
                         {
                             kolikVysilat = 3;
                             EventThreadStopped.Reset();
@@ -568,7 +575,7 @@ namespace ConsoleApplication1
                             PracovniVlakno.Start();
                             Console.WriteLine("Bude periodicky posilano {0} hodnot >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "132")
+                        else if (prijato.StartsWith("132"))
                         {
                             kolikVysilat = 4;
                             EventThreadStopped.Reset();
@@ -577,7 +584,7 @@ namespace ConsoleApplication1
                             PracovniVlakno.Start();
                             Console.WriteLine("Bude periodicky posilano {0} hodnot >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "133")
+                        else if (prijato.StartsWith("133"))
                         {
                             kolikVysilat = 5;
                             EventThreadStopped.Reset();
@@ -586,7 +593,7 @@ namespace ConsoleApplication1
                             PracovniVlakno.Start();
                             Console.WriteLine("Bude periodicky posilano {0} hodnot >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "113")
+                        else if (prijato.StartsWith("113"))
                         {
                             // One-shot reads 113 to 118 answer a single frame of 1 to 6 values.
                             // increment++ sends the current step as the first value and also
@@ -599,7 +606,7 @@ namespace ConsoleApplication1
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "114")
+                        else if (prijato.StartsWith("114"))
                         {
                             kolikVysilat = 2;
                             byte[] periodika = new byte[6];
@@ -609,7 +616,7 @@ namespace ConsoleApplication1
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "115")
+                        else if (prijato.StartsWith("115"))
                         {
                             kolikVysilat = 3;
                             byte[] periodika = new byte[8];
@@ -617,7 +624,7 @@ namespace ConsoleApplication1
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "116")
+                        else if (prijato.StartsWith("116"))
                         {
                             kolikVysilat = 4;
                             byte[] periodika = new byte[10];
@@ -625,7 +632,7 @@ namespace ConsoleApplication1
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "117")
+                        else if (prijato.StartsWith("117"))
                         {
                             kolikVysilat = 5;
                             byte[] periodika = new byte[12];
@@ -633,7 +640,7 @@ namespace ConsoleApplication1
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
-                        else if (prijato.Substring(0, 3) == "118")
+                        else if (prijato.StartsWith("118"))
                         {
                             kolikVysilat = 6;
                             byte[] periodika = new byte[14];
