@@ -13,9 +13,9 @@ namespace ConsoleApplication1
     {
         #region Odesílání inicializace regulace
         /// <summary>
-        /// Př<x2C7>íkaz k iniciaci regulace
+        /// Příkaz k iniciaci regulace
         /// </summary>
-        /// <returns>Pole odesílaných byte<x16F></returns>
+        /// <returns>Pole odesílaných bytů</returns>
         public byte[] ZapniRegulaci()
         {
             byte[] SendBytes = new byte[2];
@@ -25,9 +25,9 @@ namespace ConsoleApplication1
             return SendBytes;
         }
         /// <summary>
-        /// Př<x2C7>íkaz k zastavení regulace
+        /// Příkaz k zastavení regulace
         /// </summary>
-        /// <returns>Pole odesílaných byte<x16F></returns>
+        /// <returns>Pole odesílaných bytů</returns>
         public byte[] VypniRegulaci()
         {
             byte[] SendBytes = new byte[2];
@@ -37,11 +37,11 @@ namespace ConsoleApplication1
             return SendBytes;
         }
         #endregion
-        #region P<x159>ipojení zat<x11B>žovacího modulu u DC motoru
+        #region Připojení zatěžovacího modulu u DC motoru
         /// <summary>
-        /// Pot<x159>ebné parametry p<x159>ipojení zat<x11B>žovacího modulu
+        /// Potřebné parametry připojení zatěžovacího modulu
         /// </summary>
-        /// <returns> Pole odesílaných byte<x16F> (p<x159>i zapnutí brzdy se odesílají 2) </returns>
+        /// <returns> Pole odesílaných bytů (při zapnutí brzdy se odesílají 2) </returns>
         public byte[] ModRegulace(int mod, params int[] parametry)
         {
             byte[] SendBytes = new byte[] { };
@@ -69,9 +69,9 @@ namespace ConsoleApplication1
             return SendBytes;
         }
         #endregion
-        #region P<x159>ijetí požadované (vstupní) hodnoty
+        #region Přijetí požadované (vstupní) hodnoty
         /// <summary>
-        /// Zavoláním této metody se po<x17E>ad<x16F>je o zisk nové vstupní hodnoty
+        /// Zavoláním této metody se požaduje o zisk nové vstupní hodnoty
         /// </summary>
         public byte[] ZadanaHodnota(short hodnota)
         {
@@ -87,11 +87,11 @@ namespace ConsoleApplication1
             return SendBytes;
         }
         #endregion
-        #region P<x159>e<x10D>tení parametrických instrukc<x131>
+        #region Přečtení parametrických instrukcí
         /// <summary>
-        /// Požádání o p<x159>e<x10D>tení konkrétního parametru instrukce S regulátoru
+        /// Požádání o přečtení konkrétního parametru instrukce S regulátoru
         /// </summary>
-        /// <param name="parametr">íslo po<x17E>adovaného parametru</param>
+        /// <param name="parametr">Číslo požadovaného parametru</param>
         public byte[] CteniParametru(int parametr)
         {
             byte[] SendBytes = new byte[3];
@@ -126,11 +126,11 @@ namespace ConsoleApplication1
            
         }
         #endregion
-        #region Vy<x10D>tení hodnot ob<x11B>ma metodami
+        #region Vyčtení hodnot oběma metodami
         /// <summary>
-        /// Vy<x10D>tení n hodnot jednorázov<x11B>
+        /// Vyčtení n hodnot jednorázově
         /// </summary>
-        /// <param name="parametry">Po<x17E>adované hodnoty</param>
+        /// <param name="parametry">Požadované hodnoty</param>
         public byte[] VycteniHodnotJednorazove(params int[] parametry)
         {
             byte[] SendBytes = new byte[parametry.Length + 2];
@@ -151,9 +151,9 @@ namespace ConsoleApplication1
             return SendBytes;
         }
         /// <summary>
-        /// Vy<x10D>tení n hodnot periodicky
+        /// Vyčtení n hodnot periodicky
         /// </summary>
-        /// <param name="parametry">Po<x17E>adované hodnoty</param>
+        /// <param name="parametry">Požadované hodnoty</param>
         public byte[] VycteniHodnotPeriodicky(params int[] parametry)
         {
             byte[] SendBytes = new byte[parametry.Length + 2];
@@ -173,7 +173,7 @@ namespace ConsoleApplication1
         }
 
         /// <summary>
-        /// Zastavení periodického vy<x10D>tení
+        /// Zastavení periodického vyčtení
         /// </summary>
         public byte[] VypnutiVycitaniPeriodicky()
         {
@@ -186,7 +186,7 @@ namespace ConsoleApplication1
         #endregion
         #region Vypíná periodické posílání digitálního výstupu po splnění požadavku
         /// <summary>
-        /// Povolí digitální výstup po splnění požadavku, tudí<x17E> periodické posílání inkrementálních dat
+        /// Povolí digitální výstup po splnění požadavku, tudíž periodické posílání inkrementálních dat
         /// </summary>
         public byte[] VypniModDO()
         {
@@ -202,11 +202,11 @@ namespace ConsoleApplication1
         #region Status
         /// <summary>
         /// Informace o statutu daného potvrzovacího bajtu
-        /// -9 p<x159>ípad mikroprocesoru kdy ten p<x159>estal vykonávat tuto instrukci
-        /// -10 p<x159>ípad kdy mikroprocesor nepovažuje hodnotu na jeho vstupu za validní
-        /// V p<x159>ípad že pole není ani jedna z t<x11B>chto hodnot tak nese informaci o tom že instrukce skon<x10D>ila úsp<x11B>chem
+        /// -9 případ mikroprocesoru kdy ten přestal vykonávat tuto instrukci
+        /// -10 případ kdy mikroprocesor nepovažuje hodnotu na jeho vstupu za validní
+        /// V případ že pole není ani jedna z těchto hodnot tak nese informaci o tom že instrukce skončila úspěchem
         /// </summary>
-        /// <param name="BytesInput">Pole p<x159>ijatých dat</param>
+        /// <param name="BytesInput">Pole přijatých dat</param>
         public int Status(ArrayList BytesInput)
         {
             int Return;
@@ -228,7 +228,7 @@ namespace ConsoleApplication1
                             Return = (int)0x02;//regulace vypnuta
                             break;
                         case (int)0x03:
-                            Return = (int)0x03;//n<x11B>jaký prikaz k diskretnim V<x16F><x148>m, nap<x159>íklad nastavení brzdy
+                            Return = (int)0x03;//nějaký prikaz k diskretnim výstupům, například nastavení brzdy
                             break;
                         case (int)0x04:
                             Return = (int)0x04;//uspesne zadani hodnot
@@ -267,7 +267,7 @@ namespace ConsoleApplication1
         /// <summary>
         /// Hodnota daného parametru
         /// </summary>
-        /// <param name="BytesInput">Pole p<x159>ijatých dat</param>
+        /// <param name="BytesInput">Pole přijatých dat</param>
         public double HodnotaParametru(ArrayList BytesInput)
         {
             double Return = 0;
@@ -317,9 +317,9 @@ namespace ConsoleApplication1
             return (double)((decimal)Return / 100000);
         }
         /// <summary>
-        /// Na<x10D>tení daných hodnot, vrací
+        /// Načtení daných hodnot, vrací
         /// </summary>
-        /// <param name="BytesInput">Pole p<x159>ijatých dat</param>
+        /// <param name="BytesInput">Pole přijatých dat</param>
         public ArrayList VycteniHodnot(ArrayList BytesInput)
         {
             ArrayList ReturnArrayList = new ArrayList();
@@ -342,7 +342,7 @@ namespace ConsoleApplication1
             return ReturnArrayList;
         }
         /// <summary>
-        /// P<x159>evod 8bitu ve vstup<x11B> na jeden 16bitový signedInteger
+        /// Převod 8bitu ve vstupě na jeden 16bitový signedInteger
         /// </summary>
         /// <param name="HiByte">Horní bit short</param>
         /// <param name="LowByte">Dolní bit short</param>
@@ -354,12 +354,12 @@ namespace ConsoleApplication1
             return (short)Temp;
         }
         #endregion
-        #region Spo<x10D>ítání kontrolního bytu
+        #region Spočítání kontrolního bytu
         /// <summary>
-        /// Funkce bere íslo na vstupu, jedná se o XOR hodnot na pozicích bitu p<x159>i<x10D><x11B>tené o nejakou hodnotu.
+        /// Funkce bere číslo na vstupu, jedná se o XOR hodnot na pozicích bitu přičtené o nejakou hodnotu.
         /// </summary>
-        /// <param name="vystupniByte">Po<x17E>adovaná hodnota</param>
-        /// <param name="vstupniByte">Hodnota která je p<x159>i<x10D>tena.</param>
+        /// <param name="vystupniByte">Požadovaná hodnota</param>
+        /// <param name="vstupniByte">Hodnota která je přičtena.</param>
         public byte KontrolniByte(byte vystupniByte, byte vstupniByte)
         {
             // This returns the bitwise XOR of the two bytes, for example 0x65 ^ 0x03 = 0x66. A
@@ -407,12 +407,12 @@ namespace ConsoleApplication1
         #endregion
         #region Privatní pomocné funkce
         /// <summary>
-        /// Vrací první Byte hlavi<x10D>ky, kterou je p<x159>ed každým p<x159>íkazem nutné poslat jakožto první.
+        /// Vrací první Byte hlavičky, kterou je před každým příkazem nutné poslat jakožto první.
         /// Nejzasnamnějších 8bitů(4bitů) první hlavičky obsahuje kod požadavku, poslední 4bity slouží jako informace o velikosti navazujících bytů a to v pocrtu od 
-        /// 0 do 15, navazující byty se totiž pose<x10D>ítají od 1 do 16, protože dané velikosti navazujících bytu
+        /// 0 do 15, navazující byty se totiž počítají od 1 do 16, protože dané velikosti navazujících bytu
         /// </summary>
-        /// <param name="kodPrikazu">Musí se jednat o p<x159>íkaz který je popsaný v dokumentaci</param>
-        /// <param name="datBajtu">Množství bytů která se posílaji jako instrukce, pokud mají být posílány hodnoty nap<x159>ibývaj<x11B> dva byty, tak bere hodnotu rovnou 2, atd.</param>
+        /// <param name="kodPrikazu">Musí se jednat o příkaz který je popsaný v dokumentaci</param>
+        /// <param name="datBajtu">Množství bytů která se posílaji jako instrukce, pokud mají být posílány hodnoty přibývají dva byty, tak bere hodnotu rovnou 2, atd.</param>
         private byte Hlavicka(int kodPrikazu, int datBajtu)
         {
             // The high nibble holds the command code and the low nibble holds the count of data
