@@ -221,46 +221,46 @@ namespace ConsoleApplication1
                     // returns 0x00.
                     switch ((int)BytesInput[0])
                     {
-                        case (int)0x01:
-                            Return = (int)0x01;//regulace zapnuta
+                        case 0x01:
+                            Return = 0x01;//regulace zapnuta
                             break;
-                        case (int)0x02:
-                            Return = (int)0x02;//regulace vypnuta
+                        case 0x02:
+                            Return = 0x02;//regulace vypnuta
                             break;
-                        case (int)0x03:
-                            Return = (int)0x03;//nějaký prikaz k diskretnim výstupům, například nastavení brzdy
+                        case 0x03:
+                            Return = 0x03;//nějaký prikaz k diskretnim výstupům, například nastavení brzdy
                             break;
-                        case (int)0x04:
-                            Return = (int)0x04;//uspesne zadani hodnot
+                        case 0x04:
+                            Return = 0x04;//uspesne zadani hodnot
                             break;
-                        case (int)0x05:
-                            Return = (int)0x05;//čtení parametru
+                        case 0x05:
+                            Return = 0x05;//čtení parametru
                             break;
-                        case (int)0x06:
-                            Return = (int)0x06;//zadani nove hodnoty parametru
+                        case 0x06:
+                            Return = 0x06;//zadani nove hodnoty parametru
                             break;
-                        case (int)0x07:
-                            Return = (int)0x07;//vycteni hodnot jednorazove
+                        case 0x07:
+                            Return = 0x07;//vycteni hodnot jednorazove
                             break;
-                        case (int)0x08:
-                            Return = (int)0x08;//vycteni hodnot periodicky
+                        case 0x08:
+                            Return = 0x08;//vycteni hodnot periodicky
                             break;
-                        case (int)0x09:
-                            Return = (int)0x09;//zapiski digitalniho vystupu z informaci inkrementalnich dat
+                        case 0x09:
+                            Return = 0x09;//zapiski digitalniho vystupu z informaci inkrementalnich dat
                             break;
-                        case (int)0x0A:
-                            Return = (int)0x0A;//mikroprocesor nepovazuje velicinu za validni
+                        case 0x0A:
+                            Return = 0x0A;//mikroprocesor nepovazuje velicinu za validni
                             break;
                         default:
-                            Return = (int)0x0B;//Uspesne ukonceni operace
+                            Return = 0x0B;//Uspesne ukonceni operace
                             break;
                     }
                 }
                 else
-                    Return = (int)0x0C;       //chyba ověření potvrzovacího bajtu
+                    Return = 0x0C;       //chyba ověření potvrzovacího bajtu
             }
             else
-                Return = (int)0x00;          //nebylo vráceno 2 byty rovnou informace o validitě
+                Return = 0x00;          //nebylo vráceno 2 byty rovnou informace o validitě
             return Return;
         }
         #endregion
@@ -348,10 +348,8 @@ namespace ConsoleApplication1
         /// <param name="LowByte">Dolní bit short</param>
         public short DoubleByte(byte HiByte, byte LowByte)
         {
-            ushort Temp = 0; 
             // The bits are reinterpreted as signed, so 0xFF, 0x38 gives 0xFF38 = -200.
-            Temp = (ushort)((ushort)(HiByte << 8) + LowByte);
-            return (short)Temp;
+            return (short)((HiByte << 8) + LowByte);
         }
         #endregion
         #region Spočítání kontrolního bytu
@@ -367,11 +365,11 @@ namespace ConsoleApplication1
             byte outputByte = 0;        //outputbyte do kterého se budou zaznamenávat k vystupuBytes senzoru\
             BitArray vystupniBits = new BitArray(8);
             for (int i = 7; i >= 0; i--)
-                vystupniBits[i] = (((vystupniByte >> i) & 1) == 1) ? true : false;
+                vystupniBits[i] = ((vystupniByte >> i) & 1) == 1;
 
             BitArray vstupniBits = new BitArray(8);
             for (int i = 7; i >= 0; i--)
-                vstupniBits[i] = (((vstupniByte >> i) & 1) == 1) ? true : false;
+                vstupniBits[i] = ((vstupniByte >> i) & 1) == 1;
 
             vystupniBits.Xor(vstupniBits);
             for (byte i = 0; i < 8; i++)
