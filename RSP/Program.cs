@@ -377,7 +377,7 @@ namespace ConsoleApplication1
                         {
                             // The second byte selects the parameter. Ids with no case, such as 9,
                             // 16 to 19, 32 to 39 and anything above 46, read back as 0.0.
-                            int paramid = ((byte)arr[1]);
+                            int paramid = (byte)arr[1];
                             double hodnotaparametru = 0.0;
                             switch (paramid)
                             {
@@ -601,50 +601,44 @@ namespace ConsoleApplication1
                             // running stream's step. These commands also overwrite kolikVysilat,
                             // which Vlakno reads on every pass.
                             kolikVysilat = 1;
-                            byte[] periodika = new byte[4];
-                            periodika = terminal.PeriodickePosilaniParametru(increment++);
+                            byte[] periodika = terminal.PeriodickePosilaniParametru(increment++);
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
                         else if (prijato.StartsWith("114"))
                         {
                             kolikVysilat = 2;
-                            byte[] periodika = new byte[6];
                             // hodnota1 to hodnota5 are the same counters Vlakno streams, so
                             // one-shot reads advance them too.
-                            periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++);
+                            byte[] periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++);
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
                         else if (prijato.StartsWith("115"))
                         {
                             kolikVysilat = 3;
-                            byte[] periodika = new byte[8];
-                            periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++, hodnota2++);
+                            byte[] periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++, hodnota2++);
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
                         else if (prijato.StartsWith("116"))
                         {
                             kolikVysilat = 4;
-                            byte[] periodika = new byte[10];
-                            periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++, hodnota2++, hodnota3++);
+                            byte[] periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++, hodnota2++, hodnota3++);
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
                         else if (prijato.StartsWith("117"))
                         {
                             kolikVysilat = 5;
-                            byte[] periodika = new byte[12];
-                            periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++, hodnota2++, hodnota3++, hodnota4++);
+                            byte[] periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++, hodnota2++, hodnota3++, hodnota4++);
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
                         else if (prijato.StartsWith("118"))
                         {
                             kolikVysilat = 6;
-                            byte[] periodika = new byte[14];
-                            periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++, hodnota2++, hodnota3++, hodnota4++, hodnota5++);
+                            byte[] periodika = terminal.PeriodickePosilaniParametru(increment++, hodnota1++, hodnota2++, hodnota3++, hodnota4++, hodnota5++);
                             comport.Write(periodika, 0, periodika.Length);
                             Console.WriteLine("Jednorazova vycteni{0} merenych parametru >> {1}", kolikVysilat, prijato);
                         }
@@ -671,7 +665,7 @@ namespace ConsoleApplication1
             data[3] = (byte)(hodnotaU >> 8);
             data[4] = (byte)hodnotaU;
             // The check byte folds KontrolniByte over data[0] to data[4] in order.
-            data[5] = terminal.KontrolniByte(data[0], data[1]); ;
+            data[5] = terminal.KontrolniByte(data[0], data[1]);
             for (int j = 2; j <= 4; j++)
             {
                 data[5] = terminal.KontrolniByte(data[5], data[j]);
@@ -751,14 +745,10 @@ namespace ConsoleApplication1
                     // Cases 1, 3, 4 and 5 send the current values and then add increment. Case 2
                     // updates first and then sends.
                     case 1:
-                        if (periodika.Length == 0)
-                            periodika = new byte[4];
                         periodika = terminal.PeriodickePosilaniParametru(hodnota1);
                         hodnota1 += increment;
                         break;
                     case 2:
-                        if (periodika.Length == 0)
-                            periodika = new byte[6];
                         // Steps hodnota1 by increment toward zadana. It settles on zadana only
                         // when the gap is a multiple of increment; otherwise it steps back and
                         // forth across it. hodnota2 follows as a tenth, rounded, so 1000 gives
@@ -784,21 +774,17 @@ namespace ConsoleApplication1
                         if (zadana < 0)
                         {
                             hodnota1 -= hodnota1 / increment;
-                            hodnota2 = (int)Math.Round((double)hodnota1 / (double)increment / 2.0, 0);
+                            hodnota2 = (int)Math.Round((double)hodnota1 / increment / 2.0, 0);
                         }
                         periodika = terminal.PeriodickePosilaniParametru(hodnota1, hodnota2);
                         break;
                     case 3:
-                        if (periodika.Length == 0)
-                            periodika = new byte[8];
                         periodika = terminal.PeriodickePosilaniParametru(hodnota1, hodnota2, hodnota3);
                         hodnota1 += increment;
                         hodnota2 += increment;
                         hodnota3 += increment;
                         break;
                     case 4:
-                        if (periodika.Length == 0)
-                            periodika = new byte[10];
                         periodika = terminal.PeriodickePosilaniParametru(hodnota1, hodnota2, hodnota3, hodnota4);
                         hodnota1 += increment;
                         hodnota2 += increment;
@@ -806,8 +792,6 @@ namespace ConsoleApplication1
                         hodnota4 += increment;
                         break;
                     case 5:
-                        if (periodika.Length == 0)
-                            periodika = new byte[12];
                         periodika = terminal.PeriodickePosilaniParametru(hodnota1, hodnota2, hodnota3, hodnota4, hodnota5);
                         hodnota1 += increment;
                         hodnota2 += increment;
